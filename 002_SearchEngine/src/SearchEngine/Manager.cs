@@ -5,6 +5,7 @@ using System.Xml;
 using System.Configuration;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Lucene.Net.Index;
 using Lucene.Net.QueryParsers;
 using SearchEngine.Models;

@@ -4,7 +4,6 @@ using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.QueryParsers;
 using Lucene.Net.Search;
-using Lucene.Net.Analysis.Tokenattributes;
 using System.Collections.Generic;
 
 namespace SearchEngine
@@ -98,7 +97,7 @@ namespace SearchEngine
       {
         q = item.Item.ToQuery();
         if (q != null)
-          ret.Add(q, item.Occur);
+          ret.Add(q, (Occur)item.Occur);
       }
 
       return ret;

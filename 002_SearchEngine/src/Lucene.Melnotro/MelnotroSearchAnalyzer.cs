@@ -1,0 +1,16 @@
+using Lucene.Net.Analysis.Standard;
+
+namespace Lucene.Melnotro
+{
+    /// <summary>
+    /// Standard analysis: StandardAnalyzer's tokenizer, lower case and English stop words. The stop
+    /// words keep the "And" and "Or" that GenerateFullQueryText writes out of the query.
+    /// </summary>
+    public class MelnotroSearchAnalyzer : StandardAnalyzer
+    {
+        public MelnotroSearchAnalyzer(Lucene.Net.Util.Version matchVersion)
+            : base(matchVersion)
+        {
+        }
+    }
+}
