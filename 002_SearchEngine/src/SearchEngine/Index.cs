@@ -20,7 +20,7 @@ namespace SearchEngine
     {
         private const Lucene.Net.Util.Version LUCENE_VERSION = Lucene.Net.Util.Version.LUCENE_30;
         private static Lucene.Net.Documents.Field.Store[] LuceneToSchemaStore = { Field.Store.NO, Field.Store.YES };
-        private static bool[] LuceneIndexToBool = { false, true };
+        private static bool[] LuceneIndexToBool = { false, true, true, true };
         private static Lucene.Net.Documents.Field.Index[] LuceneToSchemaIndex = {
             Field.Index.NO, Field.Index.ANALYZED, Field.Index.NOT_ANALYZED,
             Field.Index.NOT_ANALYZED_NO_NORMS, Field.Index.ANALYZED_NO_NORMS
