@@ -29,6 +29,12 @@ namespace SearchEngine.Tests
                 Doc("Id", "1", "Name", "red apple pie", "Count", "3", "Price", "1.5", Text, "red apple pie", Folder, "fruit", Color, "red"),
                 Doc("Id", "2", "Name", "green apple", "Count", "5", "Price", "2.25", Text, "green apple", Folder, "fruit", Color, "green"),
                 Doc("Id", "3", "Name", "red car", "Count", "5", "Price", "100", Text, "red car", Folder, "vehicles", Color, "red") });
+            foreach (var shop in new[] { "a", "b" })
+            {
+                manager.AddIndex("shop" + shop, new Schema { Fields = new[] { Key, ManagerTests.Text,
+                    new SchemaField("AppType", FieldType.TextType, FieldStore.Store, FieldIndex.IndexNoAnalyze) } }, false, shop);
+                manager.AddDocument("shop" + shop, Doc("Id", shop, "Text", "phone " + shop, "AppType", shop));
+            }
         }
 
         private static QueryResponseClass Query(string query, params DocumentField[] filters)
@@ -122,16 +128,32 @@ namespace SearchEngine.Tests
         [Test]
         public void MultiQueryReturnsHitsOfEachIndexByAppType()
         {
-            foreach (var shop in new[] { "a", "b" })
-            {
-                manager.AddIndex("shop" + shop, new Schema { Fields = new[] { Key, ManagerTests.Text,
-                    new SchemaField("AppType", FieldType.TextType, FieldStore.Store, FieldIndex.IndexNoAnalyze) } }, false, shop);
-                manager.AddDocument("shop" + shop, Doc("Id", shop, "Text", "phone " + shop, "AppType", shop));
-            }
             QueryResponseClass response;
             manager.MultiQuery(new[] { "shopa", "shopb" }, new QueryRequestClass { Query = "phone", FieldsToSearchIn = new[] { "Text" },
                 SortFields = new[] { new SortSearchField("Id") }, PageSize = 10 }, out response);
             CollectionAssert.AreEqual(new[] { "a", "b" }, Keys(response.Documents));
+        }
+
+        [Test]
+        public void QueryQueryExAndMultiQueryWriteOneRowPerIndexToTheDatabase()
+        {
+            var user = System.Guid.NewGuid().ToString();
+            QueryResponseClass response;
+            manager.Query("catalog", new QueryRequestClass { Query = "apple", FieldsToSearchIn = new[] { "Name" }, PageSize = 1, AppName = "tests", UserGUID = user }, out response);
+            manager.QueryEx("catalog", new QueryRequestClass { Query = "car", PageSize = 1, AppName = "tests", UserGUID = user }, out response);
+            manager.MultiQuery(new[] { "shopa", "shopb" }, new QueryRequestClass { Query = "phone", FieldsToSearchIn = new[] { "Text" }, PageSize = 1, AppName = "tests", UserGUID = user }, out response);
+
+            var rows = new System.Collections.Generic.List<string>();
+            using (var connection = new MySql.Data.MySqlClient.MySqlConnection(new Models.DBConfig().ConnectionString()))
+            using (var command = new MySql.Data.MySqlClient.MySqlCommand("SELECT IndexName, Query, AppName FROM Requests WHERE UserGUID = @user ORDER BY ID", connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("@user", user);
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                        rows.Add(reader.GetString(0) + " " + reader.GetString(1) + " " + reader.GetString(2));
+            }
+            CollectionAssert.AreEqual(new[] { "catalog apple tests", "catalog car tests", "shopa phone tests", "shopb phone tests" }, rows);
         }
 
         [Test]
