@@ -341,7 +341,7 @@ namespace SearchIndexQueue
         }
         public string InfoString()
         {
-            return String.Format("<channel>{0}</channle> <PCName>{1}</PCName> <Listener>{2}</Listener> <AppID>{3}</AppID> <EDS>{4}</EDS>", this.channelName, this.PCName, this.listenerName, this.XAppId, EDSURL);
+            return String.Format("<channel>{0}</channel> <PCName>{1}</PCName> <Listener>{2}</Listener> <AppID>{3}</AppID> <EDS>{4}</EDS>", this.channelName, this.PCName, this.listenerName, this.XAppId, EDSURL);
         }
 
         /// <summary>
