@@ -55,7 +55,7 @@ namespace Lucene.Net.Analysis
 {
     public abstract class Analyzer
     {
-        internal L4::Lucene.Net.Analysis.Analyzer Inner;
+        internal readonly L4::Lucene.Net.Analysis.Analyzer Inner;
 
         internal Analyzer(L4::Lucene.Net.Analysis.Analyzer inner)
         {
