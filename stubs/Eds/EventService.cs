@@ -102,13 +102,15 @@ namespace Eds
                     var channel = Value(call, "ChannelName");
                     if (!channels.Contains(channel))
                         throw new InvalidOperationException("Unknown channel " + channel);
+                    var content = Value(call, "Content");
                     foreach (var pair in listenerChannels.Where(l => l.Value.Contains(channel)))
-                        pending[pair.Key].Add(new Message { Id = ++lastId, Channel = channel, Content = Value(call, "Content") });
+                        pending[pair.Key].Add(new Message { Id = ++lastId, Channel = channel, Content = content });
                     return "";
                 case "ReadEvents":
                     List<Message> messages;
-                    if (!pending.TryGetValue(Value(call, "ListenerName") ?? "", out messages))
-                        throw new InvalidOperationException("Unknown listener " + Value(call, "ListenerName"));
+                    var reader = Value(call, "ListenerName");
+                    if (!pending.TryGetValue(reader ?? "", out messages))
+                        throw new InvalidOperationException("Unknown listener " + reader);
                     int count;
                     int.TryParse(Value(call, "MessageCount"), out count);
                     return "<Messages>" + string.Concat(messages.Take(count).Select(m => string.Format(
