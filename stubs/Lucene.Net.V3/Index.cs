@@ -42,16 +42,29 @@ namespace Lucene.Net.Index
             return Inner.NumDocs;
         }
 
+        public void IncRef()
+        {
+            Inner.IncRef();
+        }
+
+        public void DecRef()
+        {
+            Inner.DecRef();
+        }
+
         public void Dispose()
         {
             Inner.Dispose();
         }
     }
 
+    /// <summary>
+    /// As in 3.0, it takes no reference to its sub-readers (they close when it is disposed).
+    /// </summary>
     public class MultiReader : IndexReader
     {
         public MultiReader(IndexReader[] subReaders)
-            : base(new L4Index.MultiReader(subReaders.Select(r => r.Inner).ToArray(), false))
+            : base(new L4Index.MultiReader(subReaders.Select(r => r.Inner).ToArray(), true))
         {
         }
     }

@@ -11,6 +11,20 @@ namespace Lucene.Net.Util
     {
         public const L4::Lucene.Net.Util.LuceneVersion Current = L4::Lucene.Net.Util.LuceneVersion.LUCENE_48;
     }
+
+    public static class NumericUtils
+    {
+        /// <summary>
+        /// The full-precision term of an int that a NumericField indexes; its bytes are ASCII, so
+        /// the string stands for the same term.
+        /// </summary>
+        public static string IntToPrefixCoded(int val)
+        {
+            var bytes = new L4::Lucene.Net.Util.BytesRef();
+            L4::Lucene.Net.Util.NumericUtils.Int32ToPrefixCoded(val, 0, bytes);
+            return bytes.Utf8ToString();
+        }
+    }
 }
 
 namespace Lucene.Net.Support

@@ -77,11 +77,41 @@ namespace SearchEngine.Tests
             manager.AddDocuments("gone", new[] { Doc("Id", "1", "Text", "one"), Doc("Id", "2", "Text", "two") });
             manager.RemoveDocument("gone", "1");
             Assert.AreEqual(1, manager.DocumentCount("gone"));
+            manager.AddDocuments("gone", new[] { Doc("Id", "Key A", "Text", "one"), Doc("Id", "Key B", "Text", "two") });
+            manager.RemoveDocument("gone", "Key A");
+            Assert.AreEqual(2, manager.DocumentCount("gone"));
             StringAssert.StartsWith("Before: ", manager.FlushCache("gone"));
             manager.CloseIndex("gone");
             Assert.IsTrue(manager.DeleteIndex("gone"));
             Assert.IsFalse(manager.IndexExists("gone"));
             Assert.IsFalse(Directory.Exists("indices/gone"));
+        }
+
+        [Test]
+        public void AnIntegerKeyReplacesAndRemovesItsDocument()
+        {
+            CreateIndex("numbered", new SchemaField("Id", true, FieldType.IntegerType, FieldStore.Store, FieldIndex.IndexNoAnalyze), Text);
+            manager.AddDocument("numbered", Doc("Id", "7", "Text", "first"));
+            manager.AddDocument("numbered", Doc("Id", "7", "Text", "second"));
+            Assert.AreEqual(1, manager.DocumentCount("numbered"));
+            manager.RemoveDocument("numbered", "7");
+            Assert.AreEqual(0, manager.DocumentCount("numbered"));
+        }
+
+        [Test]
+        public void ReadersOfEarlierWritesAreClosed()
+        {
+            CreateIndex("written", Key, Text);
+            QueryResponseClass response;
+            for (int i = 0; i < 3; i++)
+            {
+                manager.AddDocument("written", Doc("Id", i.ToString(), "Text", "word"));
+                manager.Query("written", new QueryRequestClass { Query = "word", FieldsToSearchIn = new[] { "Text" }, PageSize = 1 }, out response);
+            }
+            // An earlier reader left open maps the same segment files again, or files merged away.
+            var mapped = System.Array.FindAll(File.ReadAllLines("/proc/self/maps"), l => l.Contains(Path.GetFullPath("indices/written")));
+            CollectionAssert.AllItemsAreUnique(System.Array.ConvertAll(mapped, l => l.Substring(l.IndexOf('/'))));
+            Assert.IsEmpty(System.Array.FindAll(mapped, l => l.EndsWith("(deleted)")));
         }
 
         [Test]

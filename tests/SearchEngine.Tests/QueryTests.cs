@@ -99,6 +99,14 @@ namespace SearchEngine.Tests
             request.CatOnly = false;
             manager.QueryEx("catalog", request, out response);
             CollectionAssert.AreEqual(new[] { "2" }, Keys(response.Documents));
+
+            request.Filters = null;
+            request.MaxCount = 1;
+            manager.QueryEx("catalog", request, out response);
+            Assert.AreEqual(1, response.Total);
+            request.MaxCount = 0;
+            manager.QueryEx("catalog", request, out response);
+            Assert.AreEqual(2, response.Total);
         }
 
         [Test]

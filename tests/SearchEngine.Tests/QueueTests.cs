@@ -55,6 +55,14 @@ namespace SearchEngine.Tests
             CollectionAssert.AreEqual(new[] { "2" }, Find("event"));
             StringAssert.DoesNotContain("<item>", Call("ReadEvents", "<MessageCount>10</MessageCount><ListenerName>" + System.Environment.MachineName + "-tests</ListenerName>"));
 
+            Post("{\"ObjectType\":\"indexdocument\",\"MethodName\":\"adddocument\",\"SearchIndexName\":\"later\",\"SearchFields\":\"Id,Text\",\"Id\":\"R&D\",\"Text\":\"third event\"}");
+            queue.Action(null);
+            CreateIndex("later", Key, Text);
+            queue.Action(null);
+            QueryResponseClass response;
+            Manager.Instance.Query("later", new QueryRequestClass { Query = "event", FieldsToSearchIn = new[] { "Text" }, PageSize = 10 }, out response);
+            CollectionAssert.AreEqual(new[] { "R&D" }, Keys(response.Documents));
+
             Post("{\"ObjectType\":\"indexdocument\",\"MethodName\":\"deleteindex\",\"SearchIndexName\":\"queued\"}");
             queue.Action(null);
             Assert.IsFalse(Manager.Instance.IndexExists("queued"));

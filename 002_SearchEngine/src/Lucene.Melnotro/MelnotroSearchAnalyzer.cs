@@ -3,8 +3,7 @@ using Lucene.Net.Analysis.Standard;
 namespace Lucene.Melnotro
 {
     /// <summary>
-    /// Standard analysis: StandardAnalyzer's tokenizer, lower case and English stop words. The stop
-    /// words keep the "And" and "Or" that GenerateFullQueryText writes out of the query.
+    /// Standard analysis: StandardAnalyzer's tokenizer, lower case and English stop words.
     /// </summary>
     public class MelnotroSearchAnalyzer : StandardAnalyzer
     {

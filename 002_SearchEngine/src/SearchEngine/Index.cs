@@ -143,7 +143,7 @@ namespace SearchEngine
             // The document replaces any existing document with the same key, which makes adding an
             // existing key an update. ValidateSchema guarantees keyField is set; keyStr is null if
             // the document lacks the key field.
-            Lucene.Net.Index.Term term1 = new Lucene.Net.Index.Term(keyField.Name, keyStr);
+            Lucene.Net.Index.Term term1 = CreateKeyTerm(keyStr);
 
             if (LogEnabled)
                 log.Info(logInfo);
@@ -303,6 +303,19 @@ namespace SearchEngine
             return IndexReader.Open(directory, true);
         }
 
+        /// <summary>
+        /// The term that names a document by its key. An integer key is indexed as a numeric field,
+        /// so its term is the prefix-coded value, not the text.
+        /// </summary>
+        private Term CreateKeyTerm(string keyValue)
+        {
+            if (keyField.FieldType == FieldType.IntegerType)
+            {
+                return new Term(keyField.Name, Lucene.Net.Util.NumericUtils.IntToPrefixCoded(int.Parse(keyValue)));
+            }
+            return new Term(keyField.Name, keyValue);
+        }
+
         private SortField CreateSortField(String name, SortOrder order)
         {
             // "<Score>" sorts by relevance. SCORE's reverse flag works the other way round from
@@ -316,23 +329,22 @@ namespace SearchEngine
         }
 
         /// <summary>
-        /// Double-checked creation of the shared reader. The local copy means a concurrent
-        /// InvalidateIndexReader cannot make this call return null. A reader already handed out
+        /// Creates the shared reader when there is none and takes a reference to it for the caller,
+        /// who releases it with DecRef. Both happen under the lock, so a concurrent
+        /// InvalidateIndexReader cannot close the reader in between. A reader already handed out
         /// stays usable but is not reopened.
         /// </summary>
         private IndexReader GetIndexReader()
         {
-            IndexReader idxReader = this.indexReader;
-            if (idxReader == null)
+            IndexReader idxReader;
+            lock (indexReaderSync)
             {
-                lock (indexReaderSync)
+                if (this.indexReader == null)
                 {
-                    if (this.indexReader == null)
-                    {
-                        this.indexReader = CreateIndexReader();
-                    }
-                    idxReader = this.indexReader;
+                    this.indexReader = CreateIndexReader();
                 }
+                idxReader = this.indexReader;
+                idxReader.IncRef();
             }
 
             return idxReader;
@@ -464,7 +476,7 @@ namespace SearchEngine
 
         /// <summary>
         /// Each term must match in at least one search field: "a b" over fields x,y gives "+((x:a)
-        /// Or (y:a)) And +((x:b) Or (y:b))".
+        /// OR (y:a)) AND +((x:b) OR (y:b))".
         /// </summary>
         private static string GenerateFullQueryText(string queryText, string[] fieldsToSearchIn)
         {
@@ -480,7 +492,7 @@ namespace SearchEngine
                 string term = terms[i];
                 if (i > 0)
                 {
-                    fullQueryTextSb.Append(" And ");
+                    fullQueryTextSb.Append(" AND ");
                 }
                 fullQueryTextSb.Append("+(");
                 for (int j = 0; j < fieldsToSearchIn.Length; ++j)
@@ -488,7 +500,7 @@ namespace SearchEngine
                     string fieldName = fieldsToSearchIn[j];
                     if (j > 0)
                     {
-                        fullQueryTextSb.Append(" Or ");
+                        fullQueryTextSb.Append(" OR ");
                     }
                     fullQueryTextSb.AppendFormat("({0}:{1})", fieldName, term);
                 }
@@ -599,69 +611,77 @@ namespace SearchEngine
             )
         {
             IndexSearcher searcher = new IndexSearcher(GetIndexReader());
-            ScoreDoc[] hits;
-            // MaxCount 0 fetches exactly enough hits for the requested page, so Total is then
-            // capped at offset + pageSize. With offset 20 and pageSize 10, at most 30 hits are
-            // fetched.
-            int n = maxCount == 0 ? offset + pageSize : maxCount;
             try
             {
-                if (sort == null)
-                {
-                    TopDocs topDocs = searcher.Search(query, filter, n);
-                    hits = topDocs.ScoreDocs;
-                }
-                else
-                {
-                    // With a sort, scores are still tracked so ScoredDocument.Score is filled, but
-                    // the max score is not.
-                    searcher.SetDefaultFieldSortScoring(true, false);
-                    TopFieldDocs topDocs = searcher.Search(query, filter, n, sort);
-                    hits = topDocs.ScoreDocs;
-                }
-            }
-            catch (Exception e)
-            {
-                log.Error(e);
-                throw;
-            }
-            response = new QueryResponseClass();
-            // Total is the number of hits fetched, not the number of matches in the index.
-            response.Total = hits.Length;
-
-            // A negative offset returns only Total, with Documents left null. An empty result also
-            // leaves Documents null.
-            if (hits.Length == 0 || offset < 0)
-                return;
-
-            // The highlighter's field query is built once per search and is used to compute match
-            // offsets for vectored fields.
-            FieldQuery fieldQuery = new FieldQuery(query, true, true);
-
-            List<ScoredDocument> docs = new List<ScoredDocument>();
-            int maxIndex = offset + pageSize;
-            for (int i = offset; i < hits.Length && i < maxIndex; ++i)
-            {
+                ScoreDoc[] hits;
+                // MaxCount 0 fetches exactly enough hits for the requested page, so Total is then
+                // capped at offset + pageSize. With offset 20 and pageSize 10, at most 30 hits are
+                // fetched.
+                int n = maxCount == 0 ? offset + pageSize : maxCount;
                 try
                 {
-                    ScoreDoc hit = hits[i];
-                    Lucene.Net.Documents.Document hitDoc = searcher.Doc(hit.Doc);
-                    ScoredDocument scoredDoc = CreateDocumentFromLucene(searcher.IndexReader, fieldQuery, hit, hitDoc, null);
-                    docs.Add(scoredDoc);
+                    if (sort == null)
+                    {
+                        TopDocs topDocs = searcher.Search(query, filter, n);
+                        hits = topDocs.ScoreDocs;
+                    }
+                    else
+                    {
+                        // With a sort, scores are still tracked so ScoredDocument.Score is filled, but
+                        // the max score is not.
+                        searcher.SetDefaultFieldSortScoring(true, false);
+                        TopFieldDocs topDocs = searcher.Search(query, filter, n, sort);
+                        hits = topDocs.ScoreDocs;
+                    }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    log.Error("Index = " + i.ToString() + "; hits.Length = " + hits.Length.ToString());
+                    log.Error(e);
                     throw;
                 }
-            }
+                response = new QueryResponseClass();
+                // Total is the number of hits fetched, not the number of matches in the index.
+                response.Total = hits.Length;
 
-            response.Documents = docs.ToArray();
+                // A negative offset returns only Total, with Documents left null. An empty result also
+                // leaves Documents null.
+                if (hits.Length == 0 || offset < 0)
+                    return;
+
+                // The highlighter's field query is built once per search and is used to compute match
+                // offsets for vectored fields.
+                FieldQuery fieldQuery = new FieldQuery(query, true, true);
+
+                List<ScoredDocument> docs = new List<ScoredDocument>();
+                int maxIndex = offset + pageSize;
+                for (int i = offset; i < hits.Length && i < maxIndex; ++i)
+                {
+                    try
+                    {
+                        ScoreDoc hit = hits[i];
+                        Lucene.Net.Documents.Document hitDoc = searcher.Doc(hit.Doc);
+                        ScoredDocument scoredDoc = CreateDocumentFromLucene(searcher.IndexReader, fieldQuery, hit, hitDoc, null);
+                        docs.Add(scoredDoc);
+                    }
+                    catch (Exception)
+                    {
+                        log.Error("Index = " + i.ToString() + "; hits.Length = " + hits.Length.ToString());
+                        throw;
+                    }
+                }
+
+                response.Documents = docs.ToArray();
+            }
+            finally
+            {
+                searcher.IndexReader.DecRef();
+            }
         }
 
         /// <summary>
-        /// The reader is dropped, not closed, so searches already running on it can finish. The
-        /// next GetIndexReader opens a fresh reader that sees committed changes.
+        /// The reader is dropped and its own reference released, so it closes once the searches
+        /// already running on it have finished. The next GetIndexReader opens a fresh reader that
+        /// sees committed changes.
         /// </summary>
         private void InvalidateIndexReader()
         {
@@ -670,6 +690,10 @@ namespace SearchEngine
 
             lock (indexReaderSync)
             {
+                if (indexReader != null)
+                {
+                    indexReader.DecRef();
+                }
                 indexReader = null;
             }
         }
@@ -763,17 +787,18 @@ namespace SearchEngine
             return fullQueryText;
         }
 
-        private CachedQuery BuildSearchQueryEx(string queryText, DocumentField[] Filters)
+        private CachedQuery BuildSearchQueryEx(string queryText, DocumentField[] Filters, int maxCount)
         {
             CachedQuery cq = null;
-            string curSearchQry = queryText;
+            string curSearchQry = queryText + "{" + maxCount + "}";
             if (Filters != null)
             {
                 foreach (DocumentField field in Filters)
                 {
-                    // The cache key is the query text with each filter appended as Name{Value}, in
-                    // the given order. The same filters in another order produce a separate cache
-                    // entry. With query "abc" and filter Color=red the key is "abcColor{red}".
+                    // The cache key is the query text and {MaxCount}, since the cached hits are cut
+                    // at MaxCount, with each filter appended as Name{Value}, in the given order. The
+                    // same filters in another order produce a separate cache entry. With query "abc",
+                    // MaxCount 0 and filter Color=red the key is "abc{0}Color{red}".
                     curSearchQry += field.Name + "{" + field.Value + "}";
                 }
             }
@@ -907,13 +932,20 @@ namespace SearchEngine
         public bool CheckFieldValueExists(DocumentField filter)
         {
             IndexSearcher searcher = new IndexSearcher(GetIndexReader());
-            // The value is parsed with the index analyzer, so it matches analyzed terms, not the
-            // raw stored text.
-            Lucene.Net.Search.Query query = CreateQueryParser(LUCENE_VERSION, null, analyzer).Parse(
-                String.Format(@"{0}:{1}", filter.Name, filter.Value));
+            try
+            {
+                // The value is parsed with the index analyzer, so it matches analyzed terms, not the
+                // raw stored text.
+                Lucene.Net.Search.Query query = CreateQueryParser(LUCENE_VERSION, null, analyzer).Parse(
+                    String.Format(@"{0}:{1}", filter.Name, filter.Value));
 
-            TopDocs docsFound = searcher.Search(query, 1);
-            return docsFound.TotalHits > 0;
+                TopDocs docsFound = searcher.Search(query, 1);
+                return docsFound.TotalHits > 0;
+            }
+            finally
+            {
+                searcher.IndexReader.DecRef();
+            }
         }
 
         /// <summary>
@@ -951,23 +983,38 @@ namespace SearchEngine
 
         public int DocumentCount()
         {
-            return GetIndexReader().NumDocs();
+            IndexReader reader = GetIndexReader();
+            try
+            {
+                return reader.NumDocs();
+            }
+            finally
+            {
+                reader.DecRef();
+            }
         }
 
         public string GetLastValue(string fieldName, FieldType fieldType)
         {
             IndexSearcher searcher = new IndexSearcher(GetIndexReader());
-            // "field:*" requires a leading wildcard, which is accepted only when
-            // allowStartWildcards is set. The reverse sort puts the highest value first.
-            Lucene.Net.Search.Query query = CreateQueryParser(LUCENE_VERSION, null, analyzer).Parse(
-                String.Format(@"{0}:*", fieldName));
-            var docsFound = searcher.Search(query, null, 1, new Lucene.Net.Search.Sort(new SortField(fieldName, GetSortFieldType(fieldType), true)));
-            if (docsFound.TotalHits == 0)
-                return null;
+            try
+            {
+                // "field:*" requires a leading wildcard, which is accepted only when
+                // allowStartWildcards is set. The reverse sort puts the highest value first.
+                Lucene.Net.Search.Query query = CreateQueryParser(LUCENE_VERSION, null, analyzer).Parse(
+                    String.Format(@"{0}:*", fieldName));
+                var docsFound = searcher.Search(query, null, 1, new Lucene.Net.Search.Sort(new SortField(fieldName, GetSortFieldType(fieldType), true)));
+                if (docsFound.TotalHits == 0)
+                    return null;
 
-            var doc = docsFound.ScoreDocs[0].Doc;
-            Lucene.Net.Documents.Document document = searcher.Doc(doc);
-            return document.Get(fieldName);
+                var doc = docsFound.ScoreDocs[0].Doc;
+                Lucene.Net.Documents.Document document = searcher.Doc(doc);
+                return document.Get(fieldName);
+            }
+            finally
+            {
+                searcher.IndexReader.DecRef();
+            }
         }
 
         /// <summary>
@@ -1014,71 +1061,81 @@ namespace SearchEngine
             IndexReader[] idxReaders = new IndexReader[indexes.Length];
             System.Collections.Hashtable appTypesTable = new System.Collections.Hashtable();
 
-            for (int l = 0; l < indexes.Length; l++)
+            try
             {
-                idxReaders[l] = indexes[l].GetIndexReader();
-                // Every index passed in must have app types set, or indexAppTypes is null here.
-                for (int i = 0; i < indexes[l].indexAppTypes.Length; ++i)
+                for (int l = 0; l < indexes.Length; l++)
                 {
-                    string s = indexes[l].indexAppTypes[i];
-                    appTypesTable[s] = indexes[l];
+                    idxReaders[l] = indexes[l].GetIndexReader();
+                    // Every index passed in must have app types set, or indexAppTypes is null here.
+                    for (int i = 0; i < indexes[l].indexAppTypes.Length; ++i)
+                    {
+                        string s = indexes[l].indexAppTypes[i];
+                        appTypesTable[s] = indexes[l];
+                    }
                 }
-            }
 
-            MultiReader mrd = new MultiReader(idxReaders);
-            IndexSearcher searcher = new IndexSearcher(mrd);
-            Filter filter = CreateFilter(request.Filters);
+                MultiReader mrd = new MultiReader(idxReaders);
+                IndexSearcher searcher = new IndexSearcher(mrd);
+                Filter filter = CreateFilter(request.Filters);
 
-            Sort sort = CreateSort(request.SortFields);
+                Sort sort = CreateSort(request.SortFields);
 
-            ScoreDoc[] hits;
-            int n = request.MaxCount == 0 ? request.Offset + request.PageSize : request.MaxCount;
-            if (sort == null)
-            {
-                TopDocs topDocs = searcher.Search(query, filter, n);
-                hits = topDocs.ScoreDocs;
-            }
-            else
-            {
-                searcher.SetDefaultFieldSortScoring(true, false);
-                TopFieldDocs topDocs = searcher.Search(query, filter, n, sort);
-                hits = topDocs.ScoreDocs; ;
-            }
-
-            response = new QueryResponseClass();
-            response.Total = hits.Length;
-
-            FieldQuery fieldQuery = new FieldQuery(query, true, true);
-
-            List<ScoredDocument> docs = new List<ScoredDocument>();
-            int maxIndex = request.Offset + request.PageSize;
-            for (int i = request.Offset; i < hits.Length && i < maxIndex; ++i)
-            {
-                ScoreDoc hit = hits[i];
-                Lucene.Net.Documents.Document hitDoc = searcher.Doc(hit.Doc);
-                // Every hit must have a stored AppType field, or the cast and StringValue access
-                // fail.
-                var strAppType = ((Lucene.Net.Documents.Field)hitDoc.GetField("AppType")).StringValue;
-                Index index = appTypesTable[strAppType] as Index;
-                if (index != null)
+                ScoreDoc[] hits;
+                int n = request.MaxCount == 0 ? request.Offset + request.PageSize : request.MaxCount;
+                if (sort == null)
                 {
-                    ScoredDocument scoredDoc = index.CreateDocumentFromLucene(searcher.IndexReader, fieldQuery, hit, hitDoc, request.FieldsToReturn);
-                    docs.Add(scoredDoc);
+                    TopDocs topDocs = searcher.Search(query, filter, n);
+                    hits = topDocs.ScoreDocs;
                 }
-            }
+                else
+                {
+                    searcher.SetDefaultFieldSortScoring(true, false);
+                    TopFieldDocs topDocs = searcher.Search(query, filter, n, sort);
+                    hits = topDocs.ScoreDocs; ;
+                }
 
-            response.Documents = docs.ToArray();
+                response = new QueryResponseClass();
+                response.Total = hits.Length;
+
+                FieldQuery fieldQuery = new FieldQuery(query, true, true);
+
+                List<ScoredDocument> docs = new List<ScoredDocument>();
+                int maxIndex = request.Offset + request.PageSize;
+                for (int i = request.Offset; i < hits.Length && i < maxIndex; ++i)
+                {
+                    ScoreDoc hit = hits[i];
+                    Lucene.Net.Documents.Document hitDoc = searcher.Doc(hit.Doc);
+                    // Every hit must have a stored AppType field, or the cast and StringValue access
+                    // fail.
+                    var strAppType = ((Lucene.Net.Documents.Field)hitDoc.GetField("AppType")).StringValue;
+                    Index index = appTypesTable[strAppType] as Index;
+                    if (index != null)
+                    {
+                        ScoredDocument scoredDoc = index.CreateDocumentFromLucene(searcher.IndexReader, fieldQuery, hit, hitDoc, request.FieldsToReturn);
+                        docs.Add(scoredDoc);
+                    }
+                }
+
+                response.Documents = docs.ToArray();
+            }
+            finally
+            {
+                foreach (IndexReader idxReader in idxReaders)
+                    if (idxReader != null)
+                        idxReader.DecRef();
+            }
         }
 
         public void QueryEx(QueryRequestClass request,
                             out QueryResponseClass response)
         {
+            IndexSearcher searcher = null;
             try
             {
-                IndexSearcher searcher = new IndexSearcher(GetIndexReader());
+                searcher = new IndexSearcher(GetIndexReader());
                 Sort sort = CreateSort(request.SortFields);
 
-                CachedQuery cachedQuery = BuildSearchQueryEx(request.Query, request.Filters);
+                CachedQuery cachedQuery = BuildSearchQueryEx(request.Query, request.Filters, request.MaxCount);
 
                 // MaxCount 0 means no limit here, unlike Query, where 0 means offset + pageSize.
                 int n = request.MaxCount == 0 ? Int32.MaxValue : request.MaxCount;
@@ -1269,6 +1326,11 @@ namespace SearchEngine
                 response.Documents[0].Fields[0].Value = ex.Message;
                 response.Total = 1;
             }
+            finally
+            {
+                if (searcher != null)
+                    searcher.IndexReader.DecRef();
+            }
         }
 
         public void FetchAllParameters(QueryRequestClass request, out QueryResponseClass response)
@@ -1320,9 +1382,11 @@ namespace SearchEngine
         {
             lock (indexReaderSync)
             {
-                // The key value goes through the query parser and the analyzer. Keys with spaces
-                // or query syntax may delete other documents or fail to parse.
-                writer.DeleteDocuments(CreateQueryParser(LUCENE_VERSION, keyField.Name, analyzer).Parse(keyFieldValue));
+                // An analyzed key goes through the query parser and the analyzer; any other key is
+                // matched exactly, by the same term that AddDocument replaces on.
+                writer.DeleteDocuments(keyField.Index == FieldIndex.Index && keyField.FieldType == FieldType.TextType
+                    ? CreateQueryParser(LUCENE_VERSION, keyField.Name, analyzer).Parse(keyFieldValue)
+                    : new TermQuery(CreateKeyTerm(keyFieldValue)));
                 writer.Commit();
             }
             InvalidateIndexReader();

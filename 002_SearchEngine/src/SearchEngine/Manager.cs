@@ -337,18 +337,20 @@ namespace SearchEngine
                     // One context saves every row at once, so a failure drops the log for all the
                     // listed indices. Errors are logged and never reach the caller.
                     if ((indexNames == null) || (indexNames.Length == 0)) return;
-                    Entities context = DBConfiguration.CreateNewEntities();                          
-                    foreach (String indexName in indexNames)
+                    using (Entities context = DBConfiguration.CreateNewEntities())
                     {
-                        SearchEngine.Models.SearchRequest e = new SearchEngine.Models.SearchRequest();
-                        e.CreatedAt = DateTime.UtcNow;
-                        e.IndexName = indexName;
-                        e.Query = @query;
-                        e.AppName = AppName;
-                        e.UserGUID = UserGUID;
-                        context.Requests.Add(e);
+                        foreach (String indexName in indexNames)
+                        {
+                            SearchEngine.Models.SearchRequest e = new SearchEngine.Models.SearchRequest();
+                            e.CreatedAt = DateTime.UtcNow;
+                            e.IndexName = indexName;
+                            e.Query = @query;
+                            e.AppName = AppName;
+                            e.UserGUID = UserGUID;
+                            context.Requests.Add(e);
+                        }
+                        context.SaveChanges();
                     }
-                    context.SaveChanges();                    
             }
             catch (Exception e)
             {

@@ -13,15 +13,16 @@ namespace SearchIndexQueue
         private Dictionary<String, string> FSearchFields;
         private void BuildSearchFields()
         {
-            FSearchFields = new Dictionary<string, string>();
+            var searchFields = new Dictionary<string, string>();
             var fields = this.getField("SearchFields");
             // SearchFields names the keys to copy, separated by commas. A missing SearchFields
-            // throws here, and a name listed twice throws on Add.
+            // throws here, and a name listed twice throws on Add; either leaves the cache unset.
             foreach (String s in fields.Split(','))
                 if (s.Equals("Text"))
-                    FSearchFields.Add(s, HttpUtility.HtmlDecode(this.getField(s)));
+                    searchFields.Add(s, HttpUtility.HtmlDecode(this.getField(s)));
                 else
-                    FSearchFields.Add(s, this.getField(s));
+                    searchFields.Add(s, this.getField(s));
+            FSearchFields = searchFields;
         }
 
         private String getField(String key)

@@ -150,24 +150,28 @@ namespace SearchIndexQueue
                 switch (node.Name.ToLower())
                 {
                     case "content":
-                        content = node.InnerXml;
+                        content = node.InnerText;
                         break;
                     case "id":
-                        MessageId = node.InnerXml;
+                        MessageId = node.InnerText;
                         break;
                     case "channel":
-                        Channel = node.InnerXml;
+                        Channel = node.InnerText;
                         break;
                 }
             // Items from other channels or with empty content are never confirmed, so they stay on
-            // the server.
+            // the server; so are items that fail, which are read again on the next tick.
             if ((Channel == channelName) && (content != ""))
             {
                 try
                 {
                     this.DeliverDocument(content);
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    FManager.LogMessage("SearchIndexQueue event " + MessageId + " failed: " + e.Message);
+                    return;
+                }
                 if (MessageId != "")
                     NotifyEvent(MessageId);
             }
