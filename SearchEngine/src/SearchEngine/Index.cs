@@ -132,7 +132,7 @@ namespace SearchEngine
                             break;
                         }
                     default:
-                        throw new ArgumentException(String.Format("Invalid field type '{0}'", schemaField.FieldType.ToString()));
+                        throw new ArgumentException(String.Format(Strings.cInvalidFieldType, schemaField.FieldType.ToString()));
                 }
 
                 if (schemaField.IsKey)
@@ -379,7 +379,7 @@ namespace SearchEngine
                     // comparator source.
                     return SortField.CUSTOM;
                 default:
-                    throw new ArgumentException(String.Format("Invalid field type '{0}'", fieldType.ToString()));
+                    throw new ArgumentException(String.Format(Strings.cInvalidFieldType, fieldType.ToString()));
             }
         }
 
@@ -483,7 +483,7 @@ namespace SearchEngine
             StringBuilder fullQueryTextSb = new StringBuilder();
             if (fieldsToSearchIn == null)
             {
-                throw new InvalidOperationException("Search fields are not set");
+                throw new InvalidOperationException(Strings.cMissingSearchFields);
             }
 
             List<string> terms = SplitTerms(queryText);
@@ -541,7 +541,7 @@ namespace SearchEngine
                     string[] stringValues = filterField.Value.Split(new char[] { ',' });
                     return new Lucene.Melnotro.StringFieldCacheTermsFilter(filterField.Name, stringValues);
                 default:
-                    throw new ArgumentException(String.Format("Invalid field type for filtering '{0}'", schemaField.Name));
+                    throw new ArgumentException(String.Format(Strings.cInvalidFilterField, schemaField.Name));
             }
         }
 
@@ -708,17 +708,17 @@ namespace SearchEngine
             {
                 if (field.Name.IsStringNullOrEmpty())
                 {
-                    throw new InvalidOperationException("Field must have name");
+                    throw new InvalidOperationException(Strings.FieldMustHaveName);
                 }
                 if (field.IsKey)
                 {
                     if (keyField != null)
                     {
-                        throw new InvalidDataException(String.Format("Key field already defined in field '{0}. Duplicate field is '{1}'", keyField.Name, field.Name));
+                        throw new InvalidDataException(String.Format(Strings.KeyFieldAlreadyDefined, keyField.Name, field.Name));
                     }
                     if (field.Index == FieldIndex.NoIndex)
                     {
-                        throw new ArgumentException(String.Format("Key field must be indexed", field.Name));
+                        throw new ArgumentException(String.Format(Strings.cKeyFieldMustBeIndexed, field.Name));
                     }
                     keyField = field;
                 }
@@ -728,14 +728,14 @@ namespace SearchEngine
                 {
                     if (field.Vector != FieldTermVector.NoVector)
                     {
-                        throw new ArgumentException(String.Format("Numeric fields cannot be vectored. Error in field '{0}'", field.Name));
+                        throw new ArgumentException(String.Format(Strings.cInvalidNumericFieldVector, field.Name));
                     }
                 }
             }
 
             if (keyField == null)
             {
-                throw new InvalidDataException("Key field is not defined in schema");
+                throw new InvalidDataException(Strings.KeyIsNotDefined);
             }
         }
 

@@ -81,7 +81,7 @@ namespace SearchEngine
         {
             Index ret;
             if (!indices.TryGetValue(indexName, out ret))
-                throw new ArgumentException(String.Format("Invalid index name '{0}'", indexName));
+                throw new ArgumentException(String.Format(Strings.cInvalidIndexName, indexName));
             return ret;
         }
 
@@ -184,14 +184,14 @@ namespace SearchEngine
                 foreach (XmlNode index in Document.SelectNodes("indices/index"))
                 {
                     // A missing Name attribute throws and aborts loading the rest of the file.
-                    var Name = index.Attributes["Name"].Value;
+                    var Name = index.Attributes[ConfigNames.IndexNameAttribute].Value;
                     var AppTypes = "";
-                    if (index.Attributes["AppTypes"] != null)
-                        AppTypes = index.Attributes["AppTypes"].Value;
+                    if (index.Attributes[ConfigNames.IndexAppTypesAttribute] != null)
+                        AppTypes = index.Attributes[ConfigNames.IndexAppTypesAttribute].Value;
                     // Log is true only for the values "1" or "true"; any other value or a missing
                     // attribute means false.
-                    var Log = index.Attributes["Log"] != null;
-                    if (Log) Log = index.Attributes["Log"].Value.Equals("1") || index.Attributes["Log"].Value.Equals("true");
+                    var Log = index.Attributes[ConfigNames.LogEnabledAttribute] != null;
+                    if (Log) Log = index.Attributes[ConfigNames.LogEnabledAttribute].Value.Equals("1") || index.Attributes[ConfigNames.LogEnabledAttribute].Value.Equals("true");
                     var Schema = new Schema();
                     var fields = new List<SchemaField>();
                     foreach (XmlNode field in index.SelectNodes("schema/fields/field"))
@@ -212,17 +212,17 @@ namespace SearchEngine
 
         private SchemaField ReadField(XmlNode fieldNode)
         {
-            string name = fieldNode.Attributes["name"].Value;
-            XmlAttribute keyAttr = fieldNode.Attributes["IsKey"];
+            string name = fieldNode.Attributes[ConfigNames.FieldNameAttribute].Value;
+            XmlAttribute keyAttr = fieldNode.Attributes[ConfigNames.IsKeyAttribute];
             bool isKey = false;
             if (keyAttr != null)
                 isKey = bool.Parse(keyAttr.Value);
             // type, store, index and vector are required and must match enum member names exactly;
             // IsKey is optional and defaults to false.
-            FieldType type = (FieldType)Enum.Parse(typeof(FieldType), fieldNode.Attributes["type"].Value);
-            FieldStore store = (FieldStore)Enum.Parse(typeof(FieldStore), fieldNode.Attributes["store"].Value);
-            FieldIndex index = (FieldIndex)Enum.Parse(typeof(FieldIndex), fieldNode.Attributes["index"].Value);
-            FieldTermVector vector = (FieldTermVector)Enum.Parse(typeof(FieldTermVector), fieldNode.Attributes["vector"].Value);
+            FieldType type = (FieldType)Enum.Parse(typeof(FieldType), fieldNode.Attributes[ConfigNames.FieldTypeAttribute].Value);
+            FieldStore store = (FieldStore)Enum.Parse(typeof(FieldStore), fieldNode.Attributes[ConfigNames.FieldStoreAttribute].Value);
+            FieldIndex index = (FieldIndex)Enum.Parse(typeof(FieldIndex), fieldNode.Attributes[ConfigNames.FieldIndexAttribute].Value);
+            FieldTermVector vector = (FieldTermVector)Enum.Parse(typeof(FieldTermVector), fieldNode.Attributes[ConfigNames.FieldVectorAttribute].Value);
 
             return new SchemaField(name, isKey, type, store, index, vector);
         }
@@ -238,7 +238,7 @@ namespace SearchEngine
         private void ValidateIndexName(string indexName)
         {
             if (indexName.IsStringNullOrEmpty())
-                throw new InvalidOperationException(String.Format("Invalid index name '{0}'", indexName));
+                throw new InvalidOperationException(String.Format(Strings.cInvalidIndexName, indexName));
         }
 
         internal static class ConfigNames

@@ -292,7 +292,7 @@ namespace SearchIndexQueue
                 }
                 else
                 {
-                    if (File.Exists("C:\\Cynovio\\System\\LocalCredentials.ini"))
+                    if (File.Exists(Manager.cLocalCredentialsIniFileName))
                     {
 
                         // Section headers are compared in lower case, so "[MelnotroLive]" matches
@@ -304,7 +304,7 @@ namespace SearchIndexQueue
 
                         bool ProfileDetected = false;
 
-                        List<string> lines = new List<string>(File.ReadAllText("C:\\Cynovio\\System\\LocalCredentials.ini").Split('\n'));
+                        List<string> lines = new List<string>(File.ReadAllText(Manager.cLocalCredentialsIniFileName).Split('\n'));
 
                         foreach (string line in lines)
                         {
