@@ -75,10 +75,9 @@ namespace SearchEngine
             bool.TryParse(ConfigurationManager.AppSettings["allowStartWildcards"], out allowStartWildcards);
         }
 
-        public static Lucene.Net.QueryParsers.QueryParser CreateQueryParser(Lucene.Net.Util.Version matchVersion, string f, Lucene.Net.Analysis.Analyzer a)
+        public static Lucene.Net.QueryParsers.QueryParser CreateQueryParser(Lucene.Net.Util.Version matchVersion, string field, Lucene.Net.Analysis.Analyzer analyzer)
         {
-            QueryParser queryPaser = new QueryParser(matchVersion, f, a) { AllowLeadingWildcard = allowStartWildcards };
-            return queryPaser;
+            return new QueryParser(matchVersion, field, analyzer) { AllowLeadingWildcard = allowStartWildcards };
         }
 
         /// <summary>
@@ -115,11 +114,11 @@ namespace SearchEngine
                                        LuceneToSchemaStore[(int)schemaField.Store],
                                        LuceneIndexToBool[(int)schemaField.Index]);
                             doc.Add(fieldDouble);
-                            string localeDecimalSepartor = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+                            string localeDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
                             // Both '.' and ',' are treated as the decimal separator of the current
                             // culture before parsing, so "1.5" and "1,5" both parse. A value with
                             // thousands separators would be misread.
-                            string fixedDblStr = field.Value.Replace(".", localeDecimalSepartor).Replace(",", localeDecimalSepartor);
+                            string fixedDblStr = field.Value.Replace(".", localeDecimalSeparator).Replace(",", localeDecimalSeparator);
                             fieldDouble.SetDoubleValue(double.Parse(fixedDblStr));
                             break;
                         }
@@ -143,7 +142,7 @@ namespace SearchEngine
             // The document replaces any existing document with the same key, which makes adding an
             // existing key an update. ValidateSchema guarantees keyField is set; keyStr is null if
             // the document lacks the key field.
-            Lucene.Net.Index.Term term1 = CreateKeyTerm(keyStr);
+            Lucene.Net.Index.Term keyTerm = CreateKeyTerm(keyStr);
 
             if (LogEnabled)
                 log.Info(logInfo);
@@ -152,7 +151,7 @@ namespace SearchEngine
             // cannot run in the middle of a commit.
             lock (indexReaderSync)
             {
-                writer.UpdateDocument(term1, doc);
+                writer.UpdateDocument(keyTerm, doc);
             }
             // Any write makes cached hits, folder counts and facets stale.
             lock (q_cache)
@@ -169,9 +168,7 @@ namespace SearchEngine
             // 10, Length 5.
             foreach (FieldPhraseList.WeightedPhraseInfo phrase in phraseList.phraseList)
             {
-                int startOffset = (int)phrase.StartOffset;
-                int endOffset = (int)phrase.EndOffset;
-                offsets.Add(new DocumentFieldOffset() { Offset = startOffset, Length = endOffset - startOffset });
+                offsets.Add(new DocumentFieldOffset() { Offset = phrase.StartOffset, Length = phrase.EndOffset - phrase.StartOffset });
             }
 
             docField.Offsets = offsets.ToArray();
@@ -188,7 +185,7 @@ namespace SearchEngine
             }
 
             ReturnField field = fieldsToReturn.FindReturnField(fieldName);
-            return (field != null) && (field.ReturnPart == value || field.ReturnPart == ReturnFieldPart.ValueAndOffsets); ;
+            return (field != null) && (field.ReturnPart == value || field.ReturnPart == ReturnFieldPart.ValueAndOffsets);
         }
 
         private bool CanReturnFieldValue(string fieldName, ReturnField[] fieldsToReturn)
@@ -250,10 +247,10 @@ namespace SearchEngine
                     if (termQuery != null)
                     {
                         Term term = termQuery.Term;
-                        String termText = term.Field;
+                        String termField = term.Field;
                         // The lookup passes false, so a field name missing from the schema may
                         // come back null and fail on the FieldType switch.
-                        SchemaField schemaField = Extensions.GetSchemaFieldByName(ref schema.Fields, termText, false);
+                        SchemaField schemaField = Extensions.GetSchemaFieldByName(ref schema.Fields, termField, false);
                         switch (schemaField.FieldType)
                         {
                             case FieldType.IntegerType:
@@ -264,14 +261,14 @@ namespace SearchEngine
                                 // clauses and non-numeric text are left as parsed.
                                 if (int.TryParse(term.Text, out intValue))
                                 {
-                                    booleanClause.Query = NumericRangeQuery.NewIntRange(termText, intValue, intValue, true, true);
+                                    booleanClause.Query = NumericRangeQuery.NewIntRange(termField, intValue, intValue, true, true);
                                 }
                                 break;
                             case FieldType.DoubleType:
                                 double doubleValue;
                                 if (double.TryParse(term.Text, out doubleValue))
                                 {
-                                    booleanClause.Query = NumericRangeQuery.NewDoubleRange(termText, doubleValue, doubleValue, true, true);
+                                    booleanClause.Query = NumericRangeQuery.NewDoubleRange(termField, doubleValue, doubleValue, true, true);
                                 }
                                 break;
                             default:
@@ -420,15 +417,15 @@ namespace SearchEngine
         {
             StringBuilder termSb = new StringBuilder();
             bool isStringTerm = false;
-            int qraceLen = queryText.Length;
-            while (pos < qraceLen)
+            int queryLength = queryText.Length;
+            while (pos < queryLength)
             {
                 char symbol = queryText[pos];
                 if (symbol == '\"')
                 {
                     if (isStringTerm)
                     {
-                        if (pos < qraceLen - 1
+                        if (pos < queryLength - 1
                             && queryText[pos + 1] == '\"')
                         {
                             termSb.Append('\\');
@@ -468,7 +465,7 @@ namespace SearchEngine
                 termSb.Append('\"');
             }
 
-            while (pos < qraceLen && queryText[pos] == ' ')
+            while (pos < queryLength && queryText[pos] == ' ')
                 pos++;
 
             term = termSb.ToString();
@@ -508,9 +505,7 @@ namespace SearchEngine
                 fullQueryTextSb.Append(")");
             }
 
-            string result = fullQueryTextSb.ToString();
-
-            return result;
+            return fullQueryTextSb.ToString();
         }
 
         private Filter CreateFilterForDocumentField(DocumentField filterField)
@@ -1091,7 +1086,7 @@ namespace SearchEngine
                 {
                     searcher.SetDefaultFieldSortScoring(true, false);
                     TopFieldDocs topDocs = searcher.Search(query, filter, n, sort);
-                    hits = topDocs.ScoreDocs; ;
+                    hits = topDocs.ScoreDocs;
                 }
 
                 response = new QueryResponseClass();
@@ -1105,9 +1100,8 @@ namespace SearchEngine
                 {
                     ScoreDoc hit = hits[i];
                     Lucene.Net.Documents.Document hitDoc = searcher.Doc(hit.Doc);
-                    // Every hit must have a stored AppType field, or the cast and StringValue access
-                    // fail.
-                    var strAppType = ((Lucene.Net.Documents.Field)hitDoc.GetField("AppType")).StringValue;
+                    // Every hit must have a stored AppType field, or the StringValue access fails.
+                    var strAppType = hitDoc.GetField("AppType").StringValue;
                     Index index = appTypesTable[strAppType] as Index;
                     if (index != null)
                     {
@@ -1158,7 +1152,7 @@ namespace SearchEngine
                     searcher.SetDefaultFieldSortScoring(true, false);
 
                     TopFieldDocs topDocs = searcher.Search(cachedQuery.Query, null, n, sort);
-                    hits = topDocs.ScoreDocs; ;
+                    hits = topDocs.ScoreDocs;
                 }
 
                 response = new QueryResponseClass();
@@ -1182,7 +1176,7 @@ namespace SearchEngine
                         foreach (ScoreDoc hit in hits)
                         {
                             Lucene.Net.Documents.Document hitDoc = searcher.Doc(hit.Doc);
-                            Lucene.Net.Documents.Field folder = (Lucene.Net.Documents.Field)hitDoc.GetField("FolderGUIDC623975962814A5FAAD7FA1CD85DA0DB");
+                            Lucene.Net.Documents.Field folder = hitDoc.GetField("FolderGUIDC623975962814A5FAAD7FA1CD85DA0DB");
                             if (folder != null)
                             {
                                 if (foldersList.ContainsKey(folder.StringValue))

@@ -344,7 +344,7 @@ namespace SearchEngine
                             SearchEngine.Models.SearchRequest e = new SearchEngine.Models.SearchRequest();
                             e.CreatedAt = DateTime.UtcNow;
                             e.IndexName = indexName;
-                            e.Query = @query;
+                            e.Query = query;
                             e.AppName = AppName;
                             e.UserGUID = UserGUID;
                             context.Requests.Add(e);

@@ -93,9 +93,7 @@ namespace SearchIndexQueue
             List<DocumentField> fields = new List<DocumentField>();
             foreach (KeyValuePair<string, string> field in doc.SearchFields)
                 fields.Add(new DocumentField(field.Key, field.Value.Replace("\r\n", "\n")));
-            var res = new Document() { Fields = fields.ToArray() };
-            return res;
-
+            return new Document() { Fields = fields.ToArray() };
         }
 
         private void DeliverDocument(string docbody)
